@@ -4,13 +4,14 @@ using System.Diagnostics;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
+using System.Xml.Linq;
 using Xunit;
 
 namespace RepliCliWS.Tests
 {
     /// <summary>
-    /// Starts the SQL Server stand-in on a free port with a folder of its own, and connects one CSQL
-    /// to Base and one to MR, as Program does.
+    /// Starts both stand-ins on free ports with a folder of their own, and connects one CSQL to Base
+    /// and one to MR, as Program does. Configura writes the RepliCliWS.xml that the code reads.
     /// </summary>
     public class CAmbiente : IDisposable
     {
@@ -20,7 +21,9 @@ namespace RepliCliWS.Tests
         internal readonly CSQL Base;
         internal readonly CSQL MR;
         private readonly int PortaSql = PortaLivre();
+        private readonly int PortaWS = PortaLivre();
         private readonly Process Sql;
+        private readonly Process WS;
 
         public CAmbiente()
         {
@@ -32,8 +35,44 @@ namespace RepliCliWS.Tests
             Pasta = Path.Combine(Path.GetTempPath(), "RepliCliWS-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(Pasta);
             Sql = Inicia("sqlserver.py " + PortaSql + " " + Path.Combine(Pasta, "bd") + " sql/Base.sql sql/MR.sql");
+            WS = Inicia("repliws.py " + PortaWS + " teste segredo 30 " + Arquivo("eventos.txt") + " " + Arquivo("acks.txt") + " " + Arquivo("comandos.txt"));
             Base = Conecta("Base");
             MR = Conecta("MR");
+        }
+
+        internal string Arquivo(string Nome)
+        {
+            return Path.Combine(Pasta, Nome);
+        }
+
+        /// <summary>
+        /// Writes RepliCliWS.xml with the test's settings; Trocas holds name, value pairs that
+        /// replace them, and a null value leaves the setting out.
+        /// </summary>
+        internal void Configura(params string[] Trocas)
+        {
+            XElement Config = new XElement("Config",
+                new XElement("UrlWS", "http://127.0.0.1:" + PortaWS + "/RepliCliWS.asmx"),
+                new XElement("Usuario", "teste"), new XElement("Senha", "segredo"),
+                new XElement("TipoCentral", 0), new XElement("Lote", 0), new XElement("ModCom", "1,3"),
+                new XElement("Delay", 0), new XElement("LogaXML", 0), new XElement("GravaLogXML", 0),
+                new XElement("NmDirComandos", Arquivo("cmd")), new XElement("DelayComandos", 1));
+            for (int x = 0; x < Trocas.Length; x += 2)
+            {
+                Config.SetElementValue(Trocas[x], Trocas[x + 1]);
+            }
+            new XElement("RepliCliWS", Config).Save("RepliCliWS.xml");
+        }
+
+        /// <summary>Runs one pass of CTrataFilaPositions.LoopingMensagens, joined as Program joins it.</summary>
+        internal void Passo()
+        {
+            CTrataFilaPositions Positions = new CTrataFilaPositions();
+            Positions.Log = Log;
+            Positions.sql_princBase = Base;
+            Positions.sql_princMR = MR;
+            Positions.Finaliza = true;
+            Positions.LoopingMensagens();
         }
 
         private static int PortaLivre()
@@ -90,6 +129,7 @@ namespace RepliCliWS.Tests
         public void Dispose()
         {
             Sql.Kill();
+            WS.Kill();
             Directory.Delete(Pasta, true);
         }
     }
