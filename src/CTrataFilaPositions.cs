@@ -382,7 +382,7 @@ namespace RepliCliWS
 
             if (ret > 0)
             {
-                strSql = "Select Top 1 NroSeq, isnull(idCC, 0), Post From tPost Where (NroSeq=" + ret.ToString() + ") And (idVeic = " + idVeiculo.ToString() + ")";
+                strSql = "Select Top 1 NroSeq, isnull(idCC, 0) as idCC, Post From tPost Where (NroSeq=" + ret.ToString() + ") And (idVeic = " + idVeiculo.ToString() + ")";
             }
             else
             {
