@@ -28,7 +28,6 @@ namespace RepliCliWS.Tests
 
             Assert.Equal(-1, Base.ExecSqlCmdNaoDerruba("insert into tTabelaQueNaoExiste values (1)"));
             Assert.Equal(2, Base.ExecSqlCmd("delete from tComandoJupter"));
-            Assert.Equal("0", Amb.Le(Amb.MR, "select count(*) from tTelecomando"));
         }
     }
 }

@@ -51,5 +51,35 @@ namespace RepliCliWS.Tests
             Assert.True(File.Exists(Path.Combine(Dir, "nota.txt")));
             Assert.Contains("Erro verificando diretorio de arquivos (" + Dir + ")", File.ReadAllText("RepliCliWS.log"));
         }
+    
+        [Fact]
+        public void J6_GravaLogPorNivelERegistraXmlComSenhaMascaradaNosComandos()
+        {
+            CLog Nivel2 = new CLog(2);
+            Nivel2.GravaLogNivel1(2, "J6 nivel 2");
+            Nivel2.GravaLogNivel1(3, "J6 nivel 3");
+
+            Amb.Configura("LogaXML", "1", "GravaLogXML", "1");
+            File.WriteAllLines(Amb.Arquivo("eventos.txt"), new[] { "999001\t530\tP\t145000\t>J6 evento<" });
+            Amb.Passo();
+
+            Directory.CreateDirectory(Amb.Arquivo("cmd"));
+            File.WriteAllText(Path.Combine(Amb.Arquivo("cmd"), "j6.cmd"), "CMD J6");
+            CTrataFilaComandos Comandos = new CTrataFilaComandos();
+            Comandos.Log = Amb.Log;
+            Thread Loop = new Thread(Comandos.LoopingMensagens);
+            Loop.Start();
+            Espera(() => !File.Exists(Path.Combine(Amb.Arquivo("cmd"), "j6.cmd")));
+            Comandos.Finaliza = true;
+            Loop.Join();
+
+            string Log = File.ReadAllText("RepliCliWS.log");
+            Assert.Contains("J6 nivel 2", Log);
+            Assert.DoesNotContain("J6 nivel 3", Log);
+            Assert.Contains("<Senha>segredo</Senha><UltimoSequencial>", Log);
+            Assert.Contains("<Senha>****</Senha><Dados>CMD J6</Dados>", Log);
+            Assert.DoesNotContain("<Senha>segredo</Senha><Dados>", Log);
+            Assert.Contains("J6 evento&lt;&lt;quebral&gt;</ObtemEventosResult>", File.ReadAllText("RepliCliWSXML.log"));
+        }
     }
 }
