@@ -49,7 +49,7 @@ def reescreve(sql):
 
 class Banco:
     def __init__(self, arquivo):
-        self.db = sqlite3.connect(arquivo, timeout=30, isolation_level=None, check_same_thread=False)
+        self.db = sqlite3.connect(arquivo, timeout=30, isolation_level=None)
         self.db.execute('create table if not exists _proc (nome primary key, parametros, corpo)')
         self.db.execute('create table if not exists _type (nome primary key, colunas)')
 
@@ -78,12 +78,12 @@ class Banco:
                 raise sqlite3.OperationalError("Could not find stored procedure '%s'." % m.group(1))
             argumentos = [a.strip() for a in re.findall(r"(?:'(?:[^']|'')*'|[^,'])+", m.group(2))]
             sql = troca_parametros(proc[1], dict(zip(proc[0].split(','), argumentos)))
-        for nome, (tipo, linhas) in tvps.items():
-            colunas = self.db.execute('select colunas from _type where nome = ?', (tipo.lower(),)).fetchone()[0]
-            tabela = 'tvp_' + nome[1:]
-            self.db.execute('create temp table %s (%s)' % (tabela, colunas))
-            self.db.executemany('insert into %s values (%s)' % (tabela, ','.join('?' * len(linhas[0]))), linhas)
         try:
+            for nome, (tipo, linhas) in tvps.items():
+                colunas = self.db.execute('select colunas from _type where nome = ?', (tipo.lower(),)).fetchone()[0]
+                tabela = 'tvp_' + nome[1:]
+                self.db.execute('create temp table %s (%s)' % (tabela, colunas))
+                self.db.executemany('insert into %s values (%s)' % (tabela, ','.join('?' * len(colunas.split(',')))), linhas)
             sql = reescreve(troca_parametros(sql, {n.lower(): 'tvp_' + n[1:] if n in tvps else ':' + n[1:]
                                                    for n in list(parametros) + list(tvps)}))
             cursor = self.db.execute(sql, {n[1:]: v for n, v in parametros.items()})
@@ -94,7 +94,7 @@ class Banco:
             return None, [], comando, cursor.rowcount if comando else None
         finally:
             for nome in tvps:
-                self.db.execute('drop table temp.tvp_' + nome[1:])
+                self.db.execute('drop table if exists temp.tvp_' + nome[1:])
 
 
 def b_varchar(s):

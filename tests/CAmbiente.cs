@@ -32,6 +32,9 @@ namespace RepliCliWS.Tests
             {
                 Raiz = Path.GetDirectoryName(Raiz.TrimEnd('/'));
             }
+            // The log files of an earlier run would blur what the tests read in them.
+            File.Delete("RepliCliWS.log");
+            File.Delete("RepliCliWSXML.log");
             Pasta = Path.Combine(Path.GetTempPath(), "RepliCliWS-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(Pasta);
             Sql = Inicia("sqlserver.py " + PortaSql + " " + Path.Combine(Pasta, "bd") + " sql/Base.sql sql/MR.sql");

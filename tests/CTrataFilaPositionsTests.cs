@@ -74,7 +74,7 @@ namespace RepliCliWS.Tests
             Assert.Equal("1", Conta(Amb.Base, "tPost", "J3 ack R"));
             Assert.Equal("202", Amb.Le(Amb.Base, "select NroSeq from tIpSeqWS"));
         }
-    
+
         [Fact]
         public void J2_ReplicaEmLotePelaTabelaDeParametros()
         {
