@@ -4,8 +4,8 @@ using System.IO;
 namespace RepliCliWS
 {
     /// <summary>
-    /// Console and file log; the files are written in the current folder. Both loops log from their own threads, so every write holds the same
-    /// lock.
+    /// Console and file log; the files are written in the current folder. Both loops log from their
+    /// own threads, so every write holds the same lock.
     /// </summary>
     class CLog
     {
