@@ -72,8 +72,8 @@ namespace RepliCliWS
         }
 
         /// <summary>
-        /// Reads only the first column of the first row. A result with no rows yields -1, the same
-        /// value an error would give.
+        /// Reads only the first column of the first row. A result with no rows or a NULL yields -1,
+        /// the same value an error would give.
         /// </summary>
         public long ExecSqlRetLong(string strCmd)
         {
@@ -85,10 +85,10 @@ namespace RepliCliWS
                 Log.GravaLogNivel1(5, "[ExecSqlCmd]" + strCmd);
                 SqlCommand cmd = new SqlCommand(strCmd, conn);
                 dr = cmd.ExecuteReader();
-                if (dr.Read())
+                if (dr.Read() && !dr.IsDBNull(0))
                 {
-                    // The value goes through ToString then Int64.Parse, so a DBNull (empty string)
-                    // or a non-integer column throws and kills the process.
+                    // The value goes through ToString then Int64.Parse, so a non-integer column
+                    // throws and kills the process.
                     lRetorno = System.Int64.Parse(dr[0].ToString());
                 }
             }

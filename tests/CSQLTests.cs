@@ -24,6 +24,7 @@ namespace RepliCliWS.Tests
             Assert.Equal(42, Base.ExecSqlRetLong("select top 1 idOperacao from tComandoJupter order by idOperacao"));
             Assert.Equal("53", Base.ExecSqlRetString("select idOperacao from tComandoJupter order by idOperacao desc"));
             Assert.Equal(-1, Base.ExecSqlRetLong("select idOperacao from tComandoJupter where idOperacao < 0"));
+            Assert.Equal(-1, Base.ExecSqlRetLong("select max(idOperacao) from tComandoJupter where idOperacao < 0"));
             Assert.Equal("", Base.ExecSqlRetString("select isnull(idOperacao, 0) from tComandoJupter where idOperacao < 0"));
 
             Assert.Equal(-1, Base.ExecSqlCmdNaoDerruba("insert into tTabelaQueNaoExiste values (1)"));
