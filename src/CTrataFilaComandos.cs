@@ -17,9 +17,8 @@ namespace RepliCliWS
         internal static extern bool SetProcessWorkingSetSize(IntPtr pProcess, long dwMinimumWorkingSetSize, long dwMaximumWorkingSetSize);
       
         /// <summary>
-        /// Sends one file's content to the web service. The result is always -1 because iRetorno is
-        /// never set, and errors are logged, not thrown, so the caller cannot tell success from
-        /// failure.
+        /// Sends one file's content to the web service. The result is 0 when the call went through,
+        /// and -1 when it failed; errors are logged, not thrown.
         /// </summary>
         public int EnviaComando(string Usuario, string Senha,string Dados)
         {
@@ -31,6 +30,7 @@ namespace RepliCliWS
             try
             {
                 dsRetorno = proxy.EnviaComandos(Usuario, Senha, Dados);
+                iRetorno = 0;
                 if (dsRetorno != "")
                 {
                     Log.GravaLogNivel1(1, "EnviaComando response="+dsRetorno);
@@ -65,7 +65,7 @@ namespace RepliCliWS
 
         /// <summary>
         /// Runs until Finaliza is set. Each pass lists *.cmd files, sends each one, then deletes
-        /// it.
+        /// it once sent.
         /// </summary>
         public void LoopingMensagens()
         {
@@ -157,15 +157,17 @@ namespace RepliCliWS
                             // non-ASCII command text is read.
                             string strCmd = File.ReadAllText(sDir+"\\"+sNomeArq,Encoding.UTF7);
                             
-                            EnviaComando(sUsuario, sSenha, strCmd);
+                            int iRetorno = EnviaComando(sUsuario, sSenha, strCmd);
                             
                             Thread.Sleep(1000);
 
-                            Log.MostraMsgTela("Removendo arquivo: " + sNomeArq);
-                            // The file is deleted even if sending failed, because EnviaComando
-                            // swallows errors. An exception from reading or deleting aborts the
-                            // rest of this pass.
-                            file.Delete();
+                            // A file whose sending failed stays for the next pass. An exception
+                            // from reading or deleting aborts the rest of this pass.
+                            if (iRetorno == 0)
+                            {
+                                Log.MostraMsgTela("Removendo arquivo: " + sNomeArq);
+                                file.Delete();
+                            }
                         }
 
                     }

@@ -50,6 +50,18 @@ namespace RepliCliWS.Tests
             Assert.Equal("CMD 1;veic=10\nCMD 2;veic=11\n", File.ReadAllText(Amb.Arquivo("comandos.txt")));
             Assert.True(File.Exists(Path.Combine(Dir, "nota.txt")));
             Assert.Contains("Erro verificando diretorio de arquivos (" + Dir + ")", File.ReadAllText("RepliCliWS.log"));
+
+            Amb.Configura("Senha", "errada");
+            File.WriteAllText(Path.Combine(Dir, "c.cmd"), "CMD 3;veic=12");
+            Comandos = new CTrataFilaComandos();
+            Comandos.Log = Amb.Log;
+            Loop = new Thread(Comandos.LoopingMensagens);
+            Loop.Start();
+            Espera(() => File.ReadAllText("RepliCliWS.log").Contains("EnviaComando Erro"));
+            Comandos.Finaliza = true;
+            Loop.Join();
+            Assert.True(File.Exists(Path.Combine(Dir, "c.cmd")));
+            File.Delete(Path.Combine(Dir, "c.cmd"));
         }
     
         [Fact]
