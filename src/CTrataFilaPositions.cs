@@ -265,7 +265,7 @@ namespace RepliCliWS
                 {
                     if (TabModCom[x] == 3)
                     {
-                        Log.GravaLogNivel1((short)6, "InsereEventoVeicLote [3] table.Rows.Count=" + table.Rows.Count);
+                        Log.GravaLogNivel1(6, "InsereEventoVeicLote [3] table.Rows.Count=" + table.Rows.Count);
                         if (table.Rows.Count > 0)
                         {
                             SqlCommand cmd = new SqlCommand("insert into tEvtPostPartition (idBase, ModCom, Post, DHEntrada,CodMsg) " +
@@ -280,7 +280,7 @@ namespace RepliCliWS
                             cmd.Parameters.Add(tvpParam);
                             cmd.ExecuteNonQuery();
                         }
-                        Log.GravaLogNivel1((short)6, "InsereEventoVeicLote[3] tableCtrl.Rows.Count=" + tableCtrl.Rows.Count);
+                        Log.GravaLogNivel1(6, "InsereEventoVeicLote[3] tableCtrl.Rows.Count=" + tableCtrl.Rows.Count);
                         if (tableCtrl.Rows.Count > 0)
                         {
                             SqlCommand cmd = new SqlCommand("insert into tEvtPostPartitionCtrl (idBase, ModCom, Post, DHEntrada,CodMsg) " +
@@ -298,7 +298,7 @@ namespace RepliCliWS
                     }
                     else
                     {
-                        Log.GravaLogNivel1((short)6, "InsereEventoVeicLote table.Rows.Count=" + table.Rows.Count);
+                        Log.GravaLogNivel1(6, "InsereEventoVeicLote table.Rows.Count=" + table.Rows.Count);
                         if (table.Rows.Count > 0)
                         {
                             SqlCommand cmd = new SqlCommand("insert into tEvtPost0" + TabModCom[x].ToString() + " (idBase, ModCom, Post, DHEntrada,CodMsg) " +
@@ -313,7 +313,7 @@ namespace RepliCliWS
                             cmd.Parameters.Add(tvpParam);
                             cmd.ExecuteNonQuery();
                         }
-                        Log.GravaLogNivel1((short)6, "InsereEventoVeicLote tableCtrl.Rows.Count=" + tableCtrl.Rows.Count);
+                        Log.GravaLogNivel1(6, "InsereEventoVeicLote tableCtrl.Rows.Count=" + tableCtrl.Rows.Count);
                         if (tableCtrl.Rows.Count > 0)
                         {
                             SqlCommand cmd = new SqlCommand("insert into tEvtPostCtrl0" + TabModCom[x].ToString() + " (idBase, ModCom, Post, DHEntrada,CodMsg) " +
