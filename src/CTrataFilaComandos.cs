@@ -97,7 +97,7 @@ namespace RepliCliWS
 
             try
             {
-                GravaLogXML = (oTrataXml.LePropriedadeTipoInt("/RepliCliWS/Config/GravaLogXML") == 1 ? true : false);
+                GravaLogXML = oTrataXml.LePropriedadeTipoInt("/RepliCliWS/Config/GravaLogXML") == 1;
             }
             catch (System.Exception)
             {

@@ -794,7 +794,7 @@ namespace RepliCliWS
 
             try
             {
-                GravaLogXML = XmlDoc.LePropriedadeTipoInt("/RepliCliWS/Config/GravaLogXML") == 1 ? true : false;
+                GravaLogXML = XmlDoc.LePropriedadeTipoInt("/RepliCliWS/Config/GravaLogXML") == 1;
             }
             catch (Exception)
             {
