@@ -171,7 +171,6 @@ namespace RepliCliWS
             Int64 UltimoSequencial = 0;
 
 
-            CTrataXML XmlDoc = new CTrataXML(@".\RepliCliWS.xml");
             RepliCliWSAux lib = new RepliCliWSAux();
             UltimoSequencial = ObtemUltimoSequencial();
 
@@ -618,7 +617,6 @@ namespace RepliCliWS
             tableCtrl.Clear();
 
 
-            CTrataXML XmlDoc = new CTrataXML(@".\RepliCliWS.xml");
             RepliCliWSAux lib = new RepliCliWSAux();
             UltimoSequencial = ObtemUltimoSequencial();
 
@@ -721,8 +719,6 @@ namespace RepliCliWS
             RepliCliWSAux lib = new RepliCliWSAux();
 
 
-
-            DateTime inicio = DateTime.Now;
 
             Log.GravaLogNivel1(1, "ObtemDadosConfiguracoes Inicio");
             try
@@ -877,7 +873,7 @@ namespace RepliCliWS
             Log.GravaLogNivel1(1, "Iniciando TipoCetral = " + TipoCentral.ToString());
 
 
-            TimeSpan time = (DateTime.Now) - (DateTime.Now);
+            TimeSpan time;
             DateTime DataGravacao = DateTime.Now;
 
             int delaybd = 0;
