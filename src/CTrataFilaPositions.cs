@@ -179,8 +179,8 @@ namespace RepliCliWS
 
 
             Log.GravaLogNivel1(1, "Iniciando transferencia - UltimoSequencial=" + UltimoSequencial.ToString());
-            bool Finalizar = true;
-            while (Finalizar)
+            bool Continuar = true;
+            while (Continuar)
             {
                 try
                 {
@@ -219,7 +219,7 @@ namespace RepliCliWS
                         Log.MostraMsgTela("Eventos por segundo = " + (LstEventos.Length / diff.TotalSeconds));
                     }
 
-                    Finalizar = false;
+                    Continuar = false;
                     continue;
                 }
                 catch (Exception e)
@@ -234,7 +234,7 @@ namespace RepliCliWS
                     }
                     else
                     {
-                        Finalizar = false;
+                        Continuar = false;
                     }
                     continue;
                 }
@@ -624,8 +624,8 @@ namespace RepliCliWS
             TimeSpan diff = new TimeSpan();
 
             Log.GravaLogNivel1(1, "Iniciando transferencia - UltimoSequencial=" + UltimoSequencial.ToString());
-            bool Finalizar = true;
-            while (Finalizar)
+            bool Continuar = true;
+            while (Continuar)
             {
                 try
                 {
@@ -675,7 +675,7 @@ namespace RepliCliWS
                         Log.MostraMsgTela("Eventos por segundo = " + (LstEventos.Length / diff.TotalSeconds));
                     }
 
-                    Finalizar = false;
+                    Continuar = false;
                     continue;
                 }
                 catch (Exception e)
@@ -691,7 +691,7 @@ namespace RepliCliWS
                     }
                     else
                     {
-                        Finalizar = false;
+                        Continuar = false;
                     }
                     continue;
                 }
