@@ -759,16 +759,14 @@ namespace RepliCliWS
 
         public void FlushMemory()
         {
+            GC.Collect();
+            GC.WaitForPendingFinalizers();
+
+            //carrega o process atual zerado na memoria.
+
+            if (Environment.OSVersion.Platform == PlatformID.Win32NT)
             {
-                GC.Collect();
-                GC.WaitForPendingFinalizers();
-
-                //carrega o process atual zerado na memoria.
-
-                if (Environment.OSVersion.Platform == PlatformID.Win32NT)
-                {
-                    SetProcessWorkingSetSize(System.Diagnostics.Process.GetCurrentProcess().Handle, -1, -1);
-                }
+                SetProcessWorkingSetSize(System.Diagnostics.Process.GetCurrentProcess().Handle, -1, -1);
             }
         }
 
