@@ -27,10 +27,14 @@ namespace RepliCliWS.Tests
         }
 
         [Fact]
-        public void J5_EnviaEApagaArquivosCmdMesmoSePastaFaltouNoInicio()
+        public void EnviaEApagaArquivosCmdMesmoSePastaFaltouNoInicio()
         {
             Amb.Configura();
             string Dir = Amb.Arquivo("cmd");
+            if (Directory.Exists(Dir))
+            {
+                Directory.Delete(Dir, true);
+            }
             File.Delete(Amb.Arquivo("comandos.txt"));
             CTrataFilaComandos Comandos = new CTrataFilaComandos();
             Comandos.Log = Amb.Log;
@@ -65,33 +69,33 @@ namespace RepliCliWS.Tests
         }
     
         [Fact]
-        public void J6_GravaLogPorNivelERegistraXmlComSenhaMascaradaNosComandos()
+        public void GravaLogPorNivelERegistraXmlComSenhaMascaradaNosComandos()
         {
             CLog Nivel2 = new CLog(2);
-            Nivel2.GravaLogNivel1(2, "J6 nivel 2");
-            Nivel2.GravaLogNivel1(3, "J6 nivel 3");
+            Nivel2.GravaLogNivel1(2, "log nivel 2");
+            Nivel2.GravaLogNivel1(3, "log nivel 3");
 
             Amb.Configura("LogaXML", "1", "GravaLogXML", "1");
-            File.WriteAllLines(Amb.Arquivo("eventos.txt"), new[] { "999001\t530\tP\t145000\t>J6 evento<" });
+            File.WriteAllLines(Amb.Arquivo("eventos.txt"), new[] { "999001\t530\tP\t145000\t>log evento<" });
             Amb.Passo();
 
             Directory.CreateDirectory(Amb.Arquivo("cmd"));
-            File.WriteAllText(Path.Combine(Amb.Arquivo("cmd"), "j6.cmd"), "CMD J6");
+            File.WriteAllText(Path.Combine(Amb.Arquivo("cmd"), "log.cmd"), "CMD log");
             CTrataFilaComandos Comandos = new CTrataFilaComandos();
             Comandos.Log = Amb.Log;
             Thread Loop = new Thread(Comandos.LoopingMensagens);
             Loop.Start();
-            Espera(() => !File.Exists(Path.Combine(Amb.Arquivo("cmd"), "j6.cmd")));
+            Espera(() => !File.Exists(Path.Combine(Amb.Arquivo("cmd"), "log.cmd")));
             Comandos.Finaliza = true;
             Loop.Join();
 
             string Log = File.ReadAllText("RepliCliWS.log");
-            Assert.Contains("J6 nivel 2", Log);
-            Assert.DoesNotContain("J6 nivel 3", Log);
+            Assert.Contains("log nivel 2", Log);
+            Assert.DoesNotContain("log nivel 3", Log);
             Assert.Contains("<Senha>segredo</Senha><UltimoSequencial>", Log);
-            Assert.Contains("<Senha>****</Senha><Dados>CMD J6</Dados>", Log);
+            Assert.Contains("<Senha>****</Senha><Dados>CMD log</Dados>", Log);
             Assert.DoesNotContain("<Senha>segredo</Senha><Dados>", Log);
-            Assert.Contains("J6 evento&lt;&lt;quebral&gt;</ObtemEventosResult>", File.ReadAllText("RepliCliWSXML.log"));
+            Assert.Contains("log evento&lt;&lt;quebral&gt;</ObtemEventosResult>", File.ReadAllText("RepliCliWSXML.log"));
         }
     }
 }

@@ -25,73 +25,73 @@ namespace RepliCliWS.Tests
         }
 
         [Fact]
-        public void J1_ReplicaEventosLinhaALinhaEContinuaDoUltimoSequencial()
+        public void ReplicaEventosLinhaALinhaEContinuaDoUltimoSequencial()
         {
             Amb.Configura();
             Sequencial(100);
             Amb.Executa(Amb.Base, "insert into tComandoJupter (idVeiculo, idOperacao) values (@p0, @p1)", 501, 777);
             File.WriteAllLines(Amb.Arquivo("eventos.txt"), new[] {
-                "99\t500\tP\t145000\t>J1 antigo<",
-                "101\t500\tP\t145000\t>J1 normal<",
-                "102\t500\tP\t146000\t>J1 posicao<",
-                "103\t500\tR\t0\tJ1 R 0A0B",
-                "104\t501\tP\t159000\t>J1 #65,3,-19 fim<" });
+                "99\t500\tP\t145000\t>linha antigo<",
+                "101\t500\tP\t145000\t>linha normal<",
+                "102\t500\tP\t146000\t>linha posicao<",
+                "103\t500\tR\t0\tlinha R 0A0B",
+                "104\t501\tP\t159000\t>linha #65,3,-19 fim<" });
             Amb.Passo();
 
-            Assert.Equal("0", Conta(Amb.Base, "tEvtPostCtrl01", ">J1 antigo<"));
-            Assert.Equal("1", Conta(Amb.Base, "tEvtPostCtrl01", ">J1 normal<"));
-            Assert.Equal("1", Conta(Amb.Base, "tEvtPostPartitionCtrl", ">J1 normal<"));
-            Assert.Equal("ModCom03", Amb.Le(Amb.Base, "select ModCom from tEvtPostPartition where Post = @p0", ">J1 posicao<"));
-            Assert.Equal("146", Amb.Le(Amb.Base, "select CodMsg from tEvtPost01 where Post = @p0", ">J1 posicao<"));
-            Assert.Equal("0", Conta(Amb.Base, "tEvtPostCtrl01", ">J1 posicao<"));
-            Assert.Equal("103", Amb.Le(Amb.Base, "select NroSeq from tPost where TipoPost = @p0 and Post = @p1", "R", "J1 R 0A0B"));
-            Assert.Equal("0", Conta(Amb.Base, "tEvtPostCtrl01", "J1 R 0A0B"));
-            Assert.Equal("1", Conta(Amb.Base, "tPost", ">J1 #65,3,777 fim<"));
-            Assert.Equal("1", Conta(Amb.Base, "tEvtPost01", ">J1 #65,3,777 fim<"));
+            Assert.Equal("0", Conta(Amb.Base, "tEvtPostCtrl01", ">linha antigo<"));
+            Assert.Equal("1", Conta(Amb.Base, "tEvtPostCtrl01", ">linha normal<"));
+            Assert.Equal("1", Conta(Amb.Base, "tEvtPostPartitionCtrl", ">linha normal<"));
+            Assert.Equal("ModCom03", Amb.Le(Amb.Base, "select ModCom from tEvtPostPartition where Post = @p0", ">linha posicao<"));
+            Assert.Equal("146", Amb.Le(Amb.Base, "select CodMsg from tEvtPost01 where Post = @p0", ">linha posicao<"));
+            Assert.Equal("0", Conta(Amb.Base, "tEvtPostCtrl01", ">linha posicao<"));
+            Assert.Equal("103", Amb.Le(Amb.Base, "select NroSeq from tPost where TipoPost = @p0 and Post = @p1", "R", "linha R 0A0B"));
+            Assert.Equal("0", Conta(Amb.Base, "tEvtPostCtrl01", "linha R 0A0B"));
+            Assert.Equal("1", Conta(Amb.Base, "tPost", ">linha #65,3,777 fim<"));
+            Assert.Equal("1", Conta(Amb.Base, "tEvtPost01", ">linha #65,3,777 fim<"));
             Assert.Equal("0", Amb.Le(Amb.Base, "select count(*) from tComandoJupter where idVeiculo = @p0", 501));
             Assert.Equal("104", Amb.Le(Amb.Base, "select NroSeq from tIpSeqWS"));
 
-            File.AppendAllText(Amb.Arquivo("eventos.txt"), "105\t500\tP\t145000\t>J1 seguinte<\n");
+            File.AppendAllText(Amb.Arquivo("eventos.txt"), "105\t500\tP\t145000\t>linha seguinte<\n");
             Amb.Passo();
-            Assert.Equal("1", Conta(Amb.Base, "tEvtPostCtrl01", ">J1 normal<"));
-            Assert.Equal("1", Conta(Amb.Base, "tEvtPostCtrl01", ">J1 seguinte<"));
+            Assert.Equal("1", Conta(Amb.Base, "tEvtPostCtrl01", ">linha normal<"));
+            Assert.Equal("1", Conta(Amb.Base, "tEvtPostCtrl01", ">linha seguinte<"));
             Assert.Equal("105", Amb.Le(Amb.Base, "select NroSeq from tIpSeqWS"));
         }
 
         [Fact]
-        public void J3_ReplicaAcksDeComandos()
+        public void ReplicaAcksDeComandos()
         {
             Amb.Configura("TipoCentral", "1");
             Sequencial(200);
-            File.WriteAllLines(Amb.Arquivo("eventos.txt"), new[] { "201\t600\tP\t145000\t>J3 evento<" });
+            File.WriteAllLines(Amb.Arquivo("eventos.txt"), new[] { "201\t600\tP\t145000\t>comando evento<" });
             File.WriteAllLines(Amb.Arquivo("acks.txt"), new[] {
-                "201\t600\tP\t145000\t>J3 ack 1<",
-                "202\t600\tR\t0\tJ3 ack R" });
+                "201\t600\tP\t145000\t>comando ack 1<",
+                "202\t600\tR\t0\tcomando ack R" });
             Amb.Passo();
 
-            Assert.Equal("0", Conta(Amb.Base, "tEvtPostCtrl01", ">J3 evento<"));
-            Assert.Equal("1", Conta(Amb.Base, "tEvtPostCtrl01", ">J3 ack 1<"));
-            Assert.Equal("1", Conta(Amb.Base, "tPost", "J3 ack R"));
+            Assert.Equal("0", Conta(Amb.Base, "tEvtPostCtrl01", ">comando evento<"));
+            Assert.Equal("1", Conta(Amb.Base, "tEvtPostCtrl01", ">comando ack 1<"));
+            Assert.Equal("1", Conta(Amb.Base, "tPost", "comando ack R"));
             Assert.Equal("202", Amb.Le(Amb.Base, "select NroSeq from tIpSeqWS"));
         }
 
         [Fact]
-        public void J2_ReplicaEmLotePelaTabelaDeParametros()
+        public void ReplicaEmLotePelaTabelaDeParametros()
         {
             Amb.Configura("Lote", "1");
             Sequencial(300);
             File.WriteAllLines(Amb.Arquivo("eventos.txt"), new[] {
-                "301\t510\tP\t145000\t>J2 normal<",
-                "302\t510\tP\t146000\t>J2 posicao<",
-                "303\tXX\tP\t145000\t>J2 veiculo invalido<",
+                "301\t510\tP\t145000\t>lote normal<",
+                "302\t510\tP\t146000\t>lote posicao<",
+                "303\tXX\tP\t145000\t>lote veiculo invalido<",
                 "304\t510\tR\t0\t02900100000000000000000703" });
             Amb.Passo();
 
-            Assert.Equal("145", Amb.Le(Amb.Base, "select CodMsg from tEvtPostCtrl01 where ModCom = @p0 and Post = @p1", "ModCom01", ">J2 normal<"));
-            Assert.Equal("1", Amb.Le(Amb.Base, "select count(*) from tEvtPostPartitionCtrl where ModCom = @p0 and Post = @p1", "ModCom03", ">J2 normal<"));
-            Assert.Equal("1", Conta(Amb.Base, "tEvtPost01", ">J2 posicao<"));
-            Assert.Equal("1", Conta(Amb.Base, "tEvtPostPartition", ">J2 posicao<"));
-            Assert.Equal("0", Conta(Amb.Base, "tEvtPostCtrl01", ">J2 veiculo invalido<"));
+            Assert.Equal("145", Amb.Le(Amb.Base, "select CodMsg from tEvtPostCtrl01 where ModCom = @p0 and Post = @p1", "ModCom01", ">lote normal<"));
+            Assert.Equal("1", Amb.Le(Amb.Base, "select count(*) from tEvtPostPartitionCtrl where ModCom = @p0 and Post = @p1", "ModCom03", ">lote normal<"));
+            Assert.Equal("1", Conta(Amb.Base, "tEvtPost01", ">lote posicao<"));
+            Assert.Equal("1", Conta(Amb.Base, "tEvtPostPartition", ">lote posicao<"));
+            Assert.Equal("0", Conta(Amb.Base, "tEvtPostCtrl01", ">lote veiculo invalido<"));
             Assert.Equal("304", Amb.Le(Amb.Base, "select NroSeq from tPost where Post = @p0", "02900100000000000000000703"));
             Assert.Equal("304", Amb.Le(Amb.Base, "select NroSeq from tIpSeqWS"));
         }
@@ -134,7 +134,7 @@ namespace RepliCliWS.Tests
         }
 
         [Fact]
-        public void J4_ObtemDelayDoServico()
+        public void ObtemDelayDoServico()
         {
             Amb.Configura();
             CTrataFilaPositions Positions = new CTrataFilaPositions();
